@@ -265,7 +265,6 @@ namespace Service.Core
                                 bhttpb.UseDefaultWebProxy = !proxyEnabled;
                                 bhttpb.ProxyAddress = new Uri(proxyAddress);
                                 bhttpb.BypassProxyOnLocal = proxyByPass;
-                                return true;
                             }
                         }
                         catch (Exception exProxy)
@@ -1017,6 +1016,10 @@ namespace Service.Core
                     )
                 );
                 Directory.SetAccessControl(dir, ds);
+            }
+            catch (PlatformNotSupportedException)
+            {
+                // No directory ACLs on this platform (Mono): nothing to grant.
             }
             catch
             {
