@@ -61,7 +61,8 @@ namespace PDFSign.Tests
             using (var run = new ServiceRun())
             {
                 run.Start(run.Job("Status"));
-                Assert.True(ServiceRun.WaitFor(() => File.Exists(Main.XmlInfo)));
+                // Written again every 5 seconds: the first scan's NextScan shows up in it.
+                Assert.True(ServiceRun.WaitFor(() => File.Exists(Main.XmlInfo) && File.ReadAllText(Main.XmlInfo).Contains("<NextScan>" + Main.ListJobs[0].NextScan + "<") && Main.ListJobs[0].NextScan != ""));
                 File.Delete(Main.XmlInfo);
                 run.Stop();
 
