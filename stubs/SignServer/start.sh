@@ -14,7 +14,9 @@ if $background && answers; then exit 0; fi
 
 if [ ! -f "$cert/localhost.pfx" ]; then
   mkdir -p "$cert"
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost" \
+  # A subject of its own (O with the time), so that Mono never takes the certificate of another
+  # checkout, trusted under the same CN, for this one's issuer.
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/O=SignServer stand-in $(date +%s%N)/CN=localhost" \
     -addext "subjectAltName=DNS:localhost" -keyout "$cert/key.pem" -out "$cert/cert.pem" 2>/dev/null
   openssl pkcs12 -export -passout pass: -inkey "$cert/key.pem" -in "$cert/cert.pem" -out "$cert/localhost.pfx"
   cert-sync --user "$cert/cert.pem" >/dev/null
