@@ -37,8 +37,15 @@ namespace ProcessingFramework
                 if (monitor.MonitorType == FolderMonitorType.Event)
                 {
                     var watcher = new FileSystemWatcher(monitor.RootFolder) { IncludeSubdirectories = monitor.Subfolders };
-                    watcher.Created += (sender, e) => ThreadPool.QueueUserWorkItem(state => Process(monitor, e.FullPath));
-                    watcher.Renamed += (sender, e) => ThreadPool.QueueUserWorkItem(state => Process(monitor, e.FullPath));
+                    FileSystemEventHandler hand = (sender, e) =>
+                    {
+                        if (monitor.Matches(e.FullPath))
+                        {
+                            ThreadPool.QueueUserWorkItem(state => Process(monitor, e.FullPath));
+                        }
+                    };
+                    watcher.Created += hand;
+                    watcher.Renamed += hand.Invoke;
                     watcher.EnableRaisingEvents = true;
                     _watchers.Add(watcher);
                 }
@@ -107,9 +114,12 @@ namespace ProcessingFramework
             }
         }
 
+        /// <summary>
+        /// Hands on a matching file, waiting for a free slot.
+        /// </summary>
         private void Process(FolderMonitor monitor, string file)
         {
-            if (_shouldStop || monitor.Matches(file) == false)
+            if (_shouldStop)
             {
                 return;
             }
