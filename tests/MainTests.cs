@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.ServiceModel;
 using System.Xml.Linq;
+using Microsoft.Win32;
 using Service.Core;
 using Xunit;
 
@@ -52,6 +53,11 @@ namespace PDFSign.Tests
                 Main.Init();
                 Assert.True(Main.IsError);
                 Assert.Contains("can't be read", Main.Error);
+
+                run.Write("<ServiceUrl>not a url</ServiceUrl>", run.Job("BadUrl"));
+                Main.Init();
+                Assert.True(Main.IsError);
+                Assert.StartsWith("Initclient:", Main.Error);
             }
         }
 
@@ -60,9 +66,14 @@ namespace PDFSign.Tests
         {
             using (var run = new ServiceRun())
             {
-                run.Start(run.Job("Status"));
+                ServiceRun.MakePdf(run["once/a.pdf"]);
+                run.Start(run.Job("Status"), run.Job("OnceLater", "<Id>2</Id><ScanInterval>false</ScanInterval><ScanDate>1/1/2099 10:00:00 AM</ScanDate><InFolder>" + run["once"] + "</InFolder>"));
                 // Written again every 5 seconds: the first scan's NextScan shows up in it.
                 Assert.True(ServiceRun.WaitFor(() => File.Exists(Main.XmlInfo) && File.ReadAllText(Main.XmlInfo).Contains("<NextScan>" + Main.ListJobs[0].NextScan + "<") && Main.ListJobs[0].NextScan != ""));
+                // A one-time job whose date is still ahead only shows it, and does not run.
+                Assert.True(ServiceRun.WaitFor(() => File.ReadAllText(Main.XmlInfo).Contains("<NextScan>01.01.2099 10:00<")));
+                Assert.True(File.Exists(run["once/a.pdf"]));
+                Assert.False(File.Exists(run["out/a.pdf"]));
                 File.Delete(Main.XmlInfo);
                 run.Stop();
 
@@ -106,12 +117,22 @@ namespace PDFSign.Tests
                 Main.Settings = new Dictionary<string, string> { { "UserName", "" }, { "Password", StringCipher.Encrypt("", "secretphrase") } };
                 ClientPassword();
                 Assert.Equal(BasicHttpSecurityMode.None, ((BasicHttpBinding)Main.Client.Endpoint.Binding).Security.Mode);
+
+                // Through a proxy the credentials are set all the same.
+                Registry.SetValue(ProxyKey, "ProxyEnabled", "true");
+                Registry.SetValue(ProxyKey, "ProxyAddress", "http://localhost:3128");
+                Main.Settings = new Dictionary<string, string> { { "Password", StringCipher.Encrypt("s3cret", "secretphrase") } };
+                Assert.Equal("s3cret", ClientPassword());
+                Assert.Equal(new Uri("http://localhost:3128"), ((BasicHttpBinding)Main.Client.Endpoint.Binding).ProxyAddress);
             }
             finally
             {
+                Registry.SetValue(ProxyKey, "ProxyEnabled", "false");
                 Main.Client = null;
             }
         }
+
+        private const string ProxyKey = "HKEY_CURRENT_USER\\Software\\Sample Vendor\\PDFSign-CS-FM";
 
         private static string ClientPassword()
         {
@@ -126,6 +147,10 @@ namespace PDFSign.Tests
             Main.Settings = new Dictionary<string, string> { { "ProcessingTimeout", "" } };
             Assert.True(Main.InitJobsSettings(out _));
             Assert.False(JDispatcher.AutoNumber);
+            Assert.Equal(120, JDispatcher.ProcessingTimeout);
+
+            Main.Settings = new Dictionary<string, string> { { "ProcessingTimeout", "abc" } };
+            Assert.True(Main.InitJobsSettings(out _));
             Assert.Equal(120, JDispatcher.ProcessingTimeout);
 
             Main.Settings = new Dictionary<string, string> { { "ActionFileExists", "1" } };

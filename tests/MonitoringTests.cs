@@ -32,7 +32,7 @@ namespace PDFSign.Tests
         {
             using (var run = new ServiceRun())
             {
-                run.Start(run.Job("EventTrigger", "<MonitoringMethod>1</MonitoringMethod><UseTrigger>true</UseTrigger>"));
+                run.Start(run.Job("EventTrigger", "<MonitoringMethod>1</MonitoringMethod><UseTrigger>true</UseTrigger><Filter>*.pfl,*.pdf</Filter>"));
                 Thread.Sleep(1000);
                 ServiceRun.MakePdf(run["in/a.pdf"]);
                 Thread.Sleep(2000);

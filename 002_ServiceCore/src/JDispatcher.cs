@@ -105,6 +105,7 @@ namespace Service.Core
         {
             if (string.IsNullOrWhiteSpace(path) == false && File.Exists(path) == true)
             {
+                lock (_employerFiles)
                 lock (Jobs)
                 {
                     if (Jobs.Any(x => x.Value?.PathTriggerFile == path) == false)
@@ -255,8 +256,7 @@ namespace Service.Core
             {
                 threads[i] = new Thread(ProcessJobs);
                 threads[i].CurrentCulture = Thread.CurrentThread.CurrentCulture;
-                // Workers get CurrentCulture for their UI culture too, not CurrentUICulture.
-                threads[i].CurrentUICulture = Thread.CurrentThread.CurrentCulture;
+                threads[i].CurrentUICulture = Thread.CurrentThread.CurrentUICulture;
                 threads[i].Start();
             }
 
@@ -318,6 +318,7 @@ namespace Service.Core
                     foreach (string employerFile in employerFiles)
                     {
                         this.RegisterEmployerFile(employerFile);
+                        int countBefore = list.Count;
                         foreach (string filter in filters)
                         {
                             AddFilesToList(
@@ -339,9 +340,8 @@ namespace Service.Core
                                 item.Profile,
                                 employerFile);
                         }
-                        // list collects across all triggers of this item, so this deletes a
-                        // trigger only while nothing at all has been found yet.
-                        if (!list.Any())
+                        // A trigger whose folder gave no files has nothing to release.
+                        if (list.Count == countBefore)
                         {
                             this.DeleteEmployerFile(employerFile);
                         }
@@ -422,11 +422,14 @@ namespace Service.Core
                 lock (Jobs)
                 {
                     // Appends the new jobs after the existing ones so the sorted order carries
-                    // into the dictionary's enumeration order, which GetNextJob follows. If a key
-                    // collides, the whole merge is dropped by the catch.
-                    Jobs = Jobs
-                    .Concat(dJobs)
-                    .ToDictionary(x => x.Key, x => x.Value);
+                    // into the dictionary's enumeration order, which GetNextJob follows. Jobs is
+                    // refilled in place, as it is also the lock, and a path queued meanwhile by a
+                    // file event keeps its job.
+                    var merged = Jobs
+                    .Concat(dJobs.Where(x => Jobs.ContainsKey(x.Key) == false))
+                    .ToList();
+                    Jobs.Clear();
+                    merged.ForEach(x => Jobs.Add(x.Key, x.Value));
                 }
             }
             catch
@@ -467,9 +470,11 @@ namespace Service.Core
                         string[] files = null;
                         try
                         {
-                            files = Directory.GetFiles(Path.GetDirectoryName(file), filter, xmljob.ParseSubfolders == false ?
+                            files = filter.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
+                                .SelectMany(f => Directory.GetFiles(Path.GetDirectoryName(file), f, xmljob.ParseSubfolders == false ?
                                     SearchOption.TopDirectoryOnly :
-                                    SearchOption.AllDirectories);
+                                    SearchOption.AllDirectories))
+                                .ToArray();
                         }
                         catch
                         {
@@ -515,8 +520,8 @@ namespace Service.Core
                                 file);
 
 
-                                    this.AddJob(job);
                                     this.AddStartedCounter(xmljob.Name, xmljob.Counter);
+                                    this.AddJob(job);
                                 }
                             }
                             return;
@@ -543,8 +548,8 @@ namespace Service.Core
                                 xmljob.Profile,
                                 "");
 
-                this.AddJob(job);
                 this.AddStartedCounter(xmljob.Name, xmljob.Counter);
+                this.AddJob(job);
             }
         }
 
@@ -554,12 +559,15 @@ namespace Service.Core
         /// </summary>
         private void AddStartedCounter(string name,  int value)
         {
-            try
+            lock (this.Counters)
             {
-                this.Counters.Add(name, value);
-            }
-            catch
-            {
+                try
+                {
+                    this.Counters.Add(name, value);
+                }
+                catch
+                {
+                }
             }
         }
 

@@ -24,9 +24,10 @@ namespace Service.Core
 
         internal static int ToInt(string str, int iValue)
         {
-            if (!string.IsNullOrWhiteSpace(str))
+            int val;
+            if (!string.IsNullOrWhiteSpace(str) && int.TryParse(str, out val))
             {
-                int.TryParse(str, out iValue);
+                iValue = val;
             }
             
             return iValue;

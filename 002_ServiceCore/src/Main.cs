@@ -283,6 +283,7 @@ namespace Service.Core
             catch (Exception ex)
             {
                 err = "Initclient:" + ex.Message + ". " + ex.StackTrace;
+                return false;
             }
 
             return true;
@@ -625,6 +626,7 @@ namespace Service.Core
         public static void StopProcessing()
         {
             ShouldStop = true;
+            Gcf.shouldStop = true;
             Jobs.Stop();
 
             UpdateJobCounters();
@@ -712,7 +714,6 @@ namespace Service.Core
                                         {
                                             job.PreviousScan = dt;
                                             job.NextScan = jobDateTime.ToString("dd.MM.yyyy HH:mm");
-                                            listReadyJobs.Add(job);
                                         }
                                     }
                                     catch { }
