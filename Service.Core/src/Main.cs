@@ -442,7 +442,7 @@ namespace Service.Core
 
                         if (Settings.ContainsKey("LogType"))
                         {
-                            Jobs.LogType = TypeСonverter.ToInt(Settings["LogType"], 0);
+                            Jobs.LogType = TypeConverter.ToInt(Settings["LogType"], 0);
                         }
                     }
                 }
@@ -454,7 +454,7 @@ namespace Service.Core
 
             if (Settings.ContainsKey("MaxThreads"))
             {
-                Jobs.NumThreads = TypeСonverter.ToInt(Settings["MaxThreads"], 1);
+                Jobs.NumThreads = TypeConverter.ToInt(Settings["MaxThreads"], 1);
             }
 
             if (Settings.ContainsKey("profiles-folder"))
@@ -476,7 +476,7 @@ namespace Service.Core
             }
 
             // The default is 120 when the key is missing or its value is blank.
-            JDispatcher.ProcessingTimeout = Settings.ContainsKey("ProcessingTimeout") ? TypeСonverter.ToInt(Settings["ProcessingTimeout"].ToString(), 120) : 120;
+            JDispatcher.ProcessingTimeout = Settings.ContainsKey("ProcessingTimeout") ? TypeConverter.ToInt(Settings["ProcessingTimeout"].ToString(), 120) : 120;
             
             return true;
         }

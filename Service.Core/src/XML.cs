@@ -42,7 +42,7 @@ namespace Service.Core
 
         /// <summary>
         /// Each child element sets the property of its name. Text that doesn't parse keeps the
-        /// default, as TypeСonverter does.
+        /// default, as TypeConverter does.
         /// </summary>
         private static XmlJob ReadJob(XElement element)
         {
@@ -59,15 +59,15 @@ namespace Service.Core
                 object current = property.GetValue(job);
                 if (property.PropertyType == typeof(int))
                 {
-                    property.SetValue(job, TypeСonverter.ToInt(value, (int)current));
+                    property.SetValue(job, TypeConverter.ToInt(value, (int)current));
                 }
                 else if (property.PropertyType == typeof(bool))
                 {
-                    property.SetValue(job, TypeСonverter.ToBool(value, (bool)current));
+                    property.SetValue(job, TypeConverter.ToBool(value, (bool)current));
                 }
                 else if (property.PropertyType == typeof(DateTime))
                 {
-                    property.SetValue(job, TypeСonverter.ToDateTime(value, (DateTime)current));
+                    property.SetValue(job, TypeConverter.ToDateTime(value, (DateTime)current));
                 }
                 else
                 {

@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Service.Core
 {
-    public static class TypeСonverter
+    public static class TypeConverter
     {        
         /// <summary>
         /// Parses with invariant culture. Blank or unparsable input returns dValue unchanged.
