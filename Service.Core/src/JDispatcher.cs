@@ -612,19 +612,19 @@ namespace Service.Core
         {
             // Any failure listing the folder, such as a missing folder or no access, yields no
             // jobs instead of an error.
-            string[] backup = null;
+            string[] files = null;
             try
             {
-                backup = Directory.GetFiles(pathToInputFolder, filter, processSubfolders == false ?
+                files = Directory.GetFiles(pathToInputFolder, filter, processSubfolders == false ?
                     SearchOption.TopDirectoryOnly :
                     SearchOption.AllDirectories);
             }
             catch
             {
             }
-            if (backup != null)
+            if (files != null)
             {
-                foreach (string item in backup)
+                foreach (string item in files)
                 {
                     Job job = new Job(
                         jobName,

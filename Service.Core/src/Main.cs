@@ -143,9 +143,9 @@ namespace Service.Core
             ShouldStop = false;
             IsError = false;
 
-            string sti = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Resources.BasicComponent, Resources.AppName);
-            XmlSettings = Path.Combine(sti, Resources.AppName + ".xml");
-            XmlInfo = Path.Combine(sti, Resources.AppName + ".info");
+            string appDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Resources.BasicComponent, Resources.AppName);
+            XmlSettings = Path.Combine(appDataFolder, Resources.AppName + ".xml");
+            XmlInfo = Path.Combine(appDataFolder, Resources.AppName + ".info");
 
             if (!FileExists(XmlSettings))
             {
@@ -1070,8 +1070,8 @@ namespace Service.Core
         /// </summary>
         internal static bool IsDirectoryWritable(string path)
         {
-            string testDir = new Guid().ToString().TrimStart('{').TrimEnd('}') + ".dat";
-            string testFile = Path.Combine(path, testDir);
+            string testFileName = new Guid().ToString().TrimStart('{').TrimEnd('}') + ".dat";
+            string testFile = Path.Combine(path, testFileName);
 
             if (!TryCreateFile(testFile)) {
                 return false;
