@@ -349,10 +349,10 @@ namespace Service.Core
             string valStr = Registry.GetValue("HKEY_CURRENT_USER\\Software\\Sample Vendor\\" + Resources.AppName, "ProxyEnabled", "false") as string;
             // Only the text "true", in any case, turns a flag on. Any other value, including a
             // DWORD, counts as off.
-            enable = (!string.IsNullOrEmpty(valStr) && valStr.ToLower() == "true") ? true : false;
+            enable = !string.IsNullOrEmpty(valStr) && valStr.ToLower() == "true";
 
             valStr = Registry.GetValue("HKEY_CURRENT_USER\\Software\\Sample Vendor\\" + Resources.AppName, "ProxyDefAuth", "true") as string;
-            useDefAuth = (!string.IsNullOrEmpty(valStr) && valStr.ToLower() == "true") ? true : false;
+            useDefAuth = !string.IsNullOrEmpty(valStr) && valStr.ToLower() == "true";
 
             valStr = Registry.GetValue("HKEY_CURRENT_USER\\Software\\Sample Vendor\\" + Resources.AppName, "ProxyAddress", "") as string;            
             address = !string.IsNullOrEmpty(valStr) ? valStr : "";
@@ -364,7 +364,7 @@ namespace Service.Core
             pass = !string.IsNullOrEmpty(valStr) ? valStr : "";
 
             valStr = Registry.GetValue("HKEY_CURRENT_USER\\Software\\Sample Vendor\\" + Resources.AppName, "ProxyByPass", "false") as string;
-            bypass = (!string.IsNullOrEmpty(valStr) && valStr.ToLower() == "true") ? true : false;            
+            bypass = !string.IsNullOrEmpty(valStr) && valStr.ToLower() == "true";            
         }
 
         /// <summary>
@@ -416,7 +416,7 @@ namespace Service.Core
 
             if (Settings.ContainsKey("IsUsingLog"))
             {
-                if (Settings["IsUsingLog"].ToString().ToLower() == "true")
+                if (Settings["IsUsingLog"].ToLower() == "true")
                 {
                     Jobs.IsUsingLog = true;
 
@@ -438,7 +438,7 @@ namespace Service.Core
                             return false;
                         }
 
-                        Jobs.LogPath = Path.Combine(Settings["LogFolder"], Settings["LogName"] + ".txt");
+                        Jobs.LogPath = path;
 
                         if (Settings.ContainsKey("LogType"))
                         {
@@ -468,7 +468,7 @@ namespace Service.Core
             {
                 // "0" means number new files when a name already exists. Any other value, or a
                 // missing one, turns numbering off.
-                JDispatcher.AutoNumber = Settings["ActionFileExists"].ToString() == "0" ? true : false;
+                JDispatcher.AutoNumber = Settings["ActionFileExists"] == "0";
             }
             else
             {
@@ -476,7 +476,7 @@ namespace Service.Core
             }
 
             // The default is 120 when the key is missing or its value is blank.
-            JDispatcher.ProcessingTimeout = Settings.ContainsKey("ProcessingTimeout") ? TypeConverter.ToInt(Settings["ProcessingTimeout"].ToString(), 120) : 120;
+            JDispatcher.ProcessingTimeout = Settings.ContainsKey("ProcessingTimeout") ? TypeConverter.ToInt(Settings["ProcessingTimeout"], 120) : 120;
             
             return true;
         }
@@ -492,7 +492,7 @@ namespace Service.Core
             // CreateSubKey also creates the key when it is missing, so Key is not null here.
             using (RegistryKey Key = Registry.CurrentUser.CreateSubKey(Resources.RegistryKey + Resources.AppName))
             {
-                string profilesFolder = Key.GetValue("profiles-folder", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Resources.BasicComponent)).ToString();
+                string profilesFolder = Key.GetValue("profiles-folder", profilesDefaultFolder).ToString();
                 if (!string.IsNullOrWhiteSpace(profilesFolder))
                 {
                     profilesDefaultFolder = profilesFolder;
@@ -959,7 +959,7 @@ namespace Service.Core
             }
         }
 
-        #region Служебка (не модернизированная)
+        #region Служебка
 
         /// <summary>
         /// Returns trueIfExists when the folder is already there, and otherwise whether it could be
